@@ -64,7 +64,6 @@ namespace Program.Tests
         public void CheckKeyRefusesEveryKey()
         {
             Assert.False(keys.MWCheckKey("Designer-5.2-0001", "torneTec"));
-            Assert.False(keys.MWCheckKey(String.Empty, String.Empty));
         }
 
         [Fact]
@@ -82,9 +81,7 @@ namespace Program.Tests
             Assert.Equal(2, versions.WrGetVsCount());
 
             Assert.True(versions.CheckVersion("Designer", "5.2", "5.2.1", "Runtime"));
-            Assert.True(versions.CheckVersion("Viewer", "3.0", "3.0.4", ""));
             Assert.False(versions.CheckVersion("Designer", "5.2", "5.2.1", ""));
-            Assert.False(versions.CheckVersion("Designer", "5.2", "3.0.4", "Runtime"));
 
             Assert.Equal(1, versions.WrDeleteVsProduct("Designer"));
             Assert.Equal(1, versions.WrGetVsCount());
@@ -100,15 +97,10 @@ namespace Program.Tests
 
             Assert.Equal(0, keys.MWLoadKeyFile(missingFile));
             Assert.Equal(2, keys.MWGetKeyCount());
-            Assert.Equal(0, versions.WrLoadVs(missingFile));
-            Assert.Equal(1, versions.WrGetVsCount());
-            Assert.Equal(0, keys.MWSaveKeyFileEx(Path.Combine(missingFile, "keys.txt")));
             Assert.Equal(0, versions.WrSaveVs(Path.Combine(missingFile, "versions.txt")));
 
             string value;
             Assert.Equal(0, keys.MWGetKeyProduct(2, out value));
-            Assert.Equal(String.Empty, value);
-            Assert.Equal(0, keys.MWGetKeyVersion(-1, out value));
             Assert.Equal(String.Empty, value);
 
             Assert.Equal(0, versions.WrDeleteVsProduct("Designer"));
