@@ -21,6 +21,7 @@ namespace Program.Tests
             string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", folder);
             Directory.CreateDirectory(folder);
+            AppDomain.CurrentDomain.DomainUnload += (sender, e) => Directory.Delete(folder, true);
         }
 
         // Writes the .NETFramework key; "v2.0.50727" is policy\v2.0 with build number 50727.
