@@ -90,10 +90,12 @@ namespace Program.Tests
                 Assert.Equal(String.Empty, session["DOTNET40PATH64"]);
             }
 
-            // A missing policy\v2.0: the highest policy version present is taken.
+            // A missing policy\v2.0: the highest policy version of the same major version is taken,
+            // and none when no other v2 is present.
             WriteFramework("v3.5.21022", "v4.0.30319", "v1.1.4322");
-            Assert.Equal(InstallRoot + "v4.0.30319", CustomAction.GetLatestBuildDllDirectory("v2.0"));
-            Assert.Equal(InstallRoot + "v4.0.30319", CustomAction.GetLatestx64BuildDllDirectory("v2.0"));
+            Assert.Equal(InstallRoot + "v3.5.21022", CustomAction.GetLatestBuildDllDirectory("v3.0"));
+            Assert.Equal(String.Empty, CustomAction.GetLatestBuildDllDirectory("v2.0"));
+            Assert.Equal(String.Empty, CustomAction.GetLatestx64BuildDllDirectory("v2.0"));
 
             // Value names that are not numbers are skipped.
             using (RegistryKey policyKey = Registry.LocalMachine.CreateSubKey(FrameworkKey + @"\policy\v4.0"))

@@ -124,12 +124,12 @@ namespace torneTec.FindDotNetEventLogCA
                             }
                             else
                             {
-                                // Find all possible subkey names and then take the highest patch version.
+                                // Find all possible subkey names of the requested major version and then take the highest patch version.
                                 string[] policyNames = policyKey.GetSubKeyNames();
 
                                 foreach (string policyName in policyNames)
                                 {
-                                    if (policyName.Length > 1 && policyName[0] == 'v' && policyName.Contains("."))
+                                    if (policyName.Length > 1 && policyName[0] == 'v' && policyName.Contains(".") && policyName.StartsWith(baseFrameworkVersion.Split('.')[0] + ".", StringComparison.Ordinal))
                                     {
                                         int[] version = new int[] { -1, -1, -1 };
                                         string[] versionSplit = policyName.Substring(1).Split('.');
@@ -152,7 +152,7 @@ namespace torneTec.FindDotNetEventLogCA
                                     }
                                 }
 
-                                localRuntimeVersion = "v" + maxVersion[0] + "." + maxVersion[1] + "." + maxVersion[2];
+                                localRuntimeVersion = maxVersion[0] < 0 ? String.Empty : "v" + maxVersion[0] + "." + maxVersion[1] + "." + maxVersion[2];
                             }
 
                             policyKey.Close();
@@ -247,12 +247,12 @@ namespace torneTec.FindDotNetEventLogCA
                             }
                             else
                             {
-                                // Find all possible subkey names and then take the highest patch version.
+                                // Find all possible subkey names of the requested major version and then take the highest patch version.
                                 string[] policyNames = policyKey.GetSubKeyNames();
 
                                 foreach (string policyName in policyNames)
                                 {
-                                    if (policyName.Length > 1 && policyName[0] == 'v' && policyName.Contains("."))
+                                    if (policyName.Length > 1 && policyName[0] == 'v' && policyName.Contains(".") && policyName.StartsWith(baseFrameworkVersion.Split('.')[0] + ".", StringComparison.Ordinal))
                                     {
                                         int[] version = new int[] { -1, -1, -1 };
                                         string[] versionSplit = policyName.Substring(1).Split('.');
@@ -275,7 +275,7 @@ namespace torneTec.FindDotNetEventLogCA
                                     }
                                 }
 
-                                localRuntimeVersion = "v" + maxVersion[0] + "." + maxVersion[1] + "." + maxVersion[2];
+                                localRuntimeVersion = maxVersion[0] < 0 ? String.Empty : "v" + maxVersion[0] + "." + maxVersion[1] + "." + maxVersion[2];
                             }
 
                             policyKey.Close();
