@@ -124,10 +124,10 @@ namespace torneTec.Common._torneTecManagedWrapper
 
         public int WrSaveVs(String vsFile)
         {
-            sbyte* usekCopy;
-            usekCopy = (sbyte*)Marshal.StringToHGlobalAnsi(vsFile).ToPointer();
-            int result = NativeMethods.SaveVs(usekCopy);
-            Marshal.FreeHGlobal((IntPtr)usekCopy);
+            sbyte* pVsFile;
+            pVsFile = (sbyte*)Marshal.StringToHGlobalAnsi(vsFile).ToPointer();
+            int result = NativeMethods.SaveVs(pVsFile);
+            Marshal.FreeHGlobal((IntPtr)pVsFile);
             return result;
         }
 
