@@ -12,7 +12,7 @@ namespace torneTec.Common._torneTecManagedWrapper
     {
         private const int KeyFields = 3;
         private const int VsFields = 4;
-        private const int BufferSize = 256;
+        internal const int BufferSize = 256;
 
         private static List<string[]> keyList = new List<string[]>();
         private static List<string[]> vsList = new List<string[]>();

@@ -24,7 +24,7 @@ namespace torneTec.Common._torneTecManagedWrapper
 
         public int MWGetKeyProduct(int index, out string product)
         {
-            sbyte* szValue = (sbyte*)NativeMethods.AllocateBuffer(256u);
+            sbyte* szValue = (sbyte*)NativeMethods.AllocateBuffer(NativeMethods.BufferSize);
 
             int getKeyProductResult = NativeMethods.GetKeyProduct(index, szValue);
 
@@ -35,7 +35,7 @@ namespace torneTec.Common._torneTecManagedWrapper
 
         public int MWGetKeyVersion(int index, out string version)
         {
-            sbyte* szValue = (sbyte*)NativeMethods.AllocateBuffer(256u);
+            sbyte* szValue = (sbyte*)NativeMethods.AllocateBuffer(NativeMethods.BufferSize);
             int getKeyVersionResult = NativeMethods.GetKeyVersion(index, szValue);
             version = new string(szValue);
             NativeMethods.delete(szValue, 1u);
@@ -44,7 +44,7 @@ namespace torneTec.Common._torneTecManagedWrapper
 
         public int MWGetKeyCDVersion(int index, out string cdVersion)
         {
-            sbyte* szValue = (sbyte*)NativeMethods.AllocateBuffer(256u);
+            sbyte* szValue = (sbyte*)NativeMethods.AllocateBuffer(NativeMethods.BufferSize);
             int getKeyCDVersionResult = NativeMethods.GetKeyCDVersion(index, szValue);
             cdVersion = new string(szValue);
             NativeMethods.delete(szValue, 1u);
