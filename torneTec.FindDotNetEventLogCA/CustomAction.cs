@@ -107,18 +107,17 @@ namespace torneTec.FindDotNetEventLogCA
                     {
                         // Prepend the base framework version to the policy value
                         // that is specified by the registry
-                        string baseFrameworkVersion = runtimeVersion;
                         RegistryKey policyKey = frameworkNdpKey.OpenSubKey("policy");
 
                         if (policyKey != null)
                         {
                             int[] maxVersion = new int[] { -1, -1, -1 };
-                            RegistryKey versionPolicyKey = policyKey.OpenSubKey(baseFrameworkVersion);
+                            RegistryKey versionPolicyKey = policyKey.OpenSubKey(runtimeVersion);
 
                             string localRuntimeVersion;
                             if (versionPolicyKey != null)
                             {
-                                localRuntimeVersion = baseFrameworkVersion + "." + GetLargestBuildNumberFromKey(versionPolicyKey);
+                                localRuntimeVersion = runtimeVersion + "." + GetLargestBuildNumberFromKey(versionPolicyKey);
 
                                 versionPolicyKey.Close();
                             }
@@ -129,7 +128,7 @@ namespace torneTec.FindDotNetEventLogCA
 
                                 foreach (string policyName in policyNames)
                                 {
-                                    if (policyName.Length > 1 && policyName[0] == 'v' && policyName.Contains(".") && policyName.StartsWith(baseFrameworkVersion.Split('.')[0] + ".", StringComparison.Ordinal))
+                                    if (policyName.Length > 1 && policyName[0] == 'v' && policyName.Contains(".") && policyName.StartsWith(runtimeVersion.Split('.')[0] + ".", StringComparison.Ordinal))
                                     {
                                         int[] version = new int[] { -1, -1, -1 };
                                         string[] versionSplit = policyName.Substring(1).Split('.');
@@ -230,18 +229,17 @@ namespace torneTec.FindDotNetEventLogCA
                     {
                         // Prepend the base framework version to the policy value
                         // that is specified by the registry
-                        string baseFrameworkVersion = runtimeVersion;
                         RegistryKey policyKey = frameworkNdpKey.OpenSubKey("policy");
                         
                         if (policyKey != null)
                         {
                             int[] maxVersion = new int[] { -1, -1, -1 };
-                            RegistryKey versionPolicyKey = policyKey.OpenSubKey(baseFrameworkVersion);
+                            RegistryKey versionPolicyKey = policyKey.OpenSubKey(runtimeVersion);
 
                             string localRuntimeVersion;
                             if (versionPolicyKey != null)
                             {
-                                localRuntimeVersion = baseFrameworkVersion + "." + GetLargestBuildNumberFromKey(versionPolicyKey);
+                                localRuntimeVersion = runtimeVersion + "." + GetLargestBuildNumberFromKey(versionPolicyKey);
 
                                 versionPolicyKey.Close();
                             }
@@ -252,7 +250,7 @@ namespace torneTec.FindDotNetEventLogCA
 
                                 foreach (string policyName in policyNames)
                                 {
-                                    if (policyName.Length > 1 && policyName[0] == 'v' && policyName.Contains(".") && policyName.StartsWith(baseFrameworkVersion.Split('.')[0] + ".", StringComparison.Ordinal))
+                                    if (policyName.Length > 1 && policyName[0] == 'v' && policyName.Contains(".") && policyName.StartsWith(runtimeVersion.Split('.')[0] + ".", StringComparison.Ordinal))
                                     {
                                         int[] version = new int[] { -1, -1, -1 };
                                         string[] versionSplit = policyName.Substring(1).Split('.');
